@@ -44,7 +44,7 @@ namespace Field
 
     /// <summary>
     /// Size of the buffer handed to rp_get_error. A shorter message leaves the rest of the buffer
-    /// as zero bytes.
+    /// as zero bytes, which GetErrorMessage cuts off.
     /// </summary>
     private const int RP_MAX_ERR_MSG_LEN = 1024;
     private const string LibReports = "libreports";
@@ -121,7 +121,7 @@ namespace Field
       int j;
       rp_get_error(exn, &j, msg);
       rp_free(exn);
-      return Encoding.UTF8.GetString(msg);
+      return Encoding.UTF8.GetString(msg).Split('\0')[0];
     }
 
     /// <summary>
