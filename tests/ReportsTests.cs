@@ -18,7 +18,22 @@ namespace Field.Tests
 
     private static string Text(byte[] pdf) => Encoding.Latin1.GetString(pdf);
 
-    private static string TempFile() => Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
+    /// <summary>
+    /// Hands write a new temporary file name and returns the bytes written there.
+    /// </summary>
+    private static byte[] Written(Action<string> write)
+    {
+      string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
+      try
+      {
+        write(file);
+        return File.ReadAllBytes(file);
+      }
+      finally
+      {
+        File.Delete(file);
+      }
+    }
 
     [Fact]
     public void VersionReturnsTheWholeNativeText()
@@ -72,10 +87,7 @@ namespace Field.Tests
       Assert.Contains("(title: Q3 \\(draft\\))", text);
       Assert.Contains("(pages: 2)", text);
       Assert.Contains("(tags: [\"a\",\"b\"])", text);
-      string file = TempFile();
-      reports.Render(Report, file);
-      Assert.Equal(pdf, File.ReadAllBytes(file));
-      File.Delete(file);
+      Assert.Equal(pdf, Written(file => reports.Render(Report, file)));
     }
 
     [Fact]
@@ -85,10 +97,7 @@ namespace Field.Tests
       byte[] pdf = reports.Renders(Report);
       string digest = Convert.ToHexStringLower(SHA256.HashData(pdf));
       Assert.Equal(Text(pdf) + "%SHA256 " + digest + "\n", Text(signed));
-      string file = TempFile();
-      reports.Sign(Report, file);
-      Assert.Equal(signed, File.ReadAllBytes(file));
-      File.Delete(file);
+      Assert.Equal(signed, Written(file => reports.Sign(Report, file)));
     }
 
     [Fact]
@@ -101,10 +110,7 @@ namespace Field.Tests
       Tuple<string, byte[]> invalid = reports.Validates(json);
       Assert.Equal("invalid: 2 characters outside Latin-1", invalid.Item1);
       Assert.Contains("(name: Zo\u00eb ? ?)", Text(invalid.Item2));
-      string file = TempFile();
-      Assert.Equal(invalid.Item1, reports.Validate(json, file));
-      Assert.Equal(invalid.Item2, File.ReadAllBytes(file));
-      File.Delete(file);
+      Assert.Equal(invalid.Item2, Written(file => Assert.Equal(invalid.Item1, reports.Validate(json, file))));
     }
 
     [Fact]
