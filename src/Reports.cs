@@ -118,8 +118,8 @@ namespace Field
     private unsafe string GetErrorMessage(void* exn)
     {
       byte[] msg = new byte[RP_MAX_ERR_MSG_LEN];
-      int j;
-      rp_get_error(exn, &j, msg);
+      int err;
+      rp_get_error(exn, &err, msg);
       rp_free(exn);
       return Encoding.UTF8.GetString(msg).Split('\0')[0];
     }
@@ -160,16 +160,16 @@ namespace Field
       // encoding.
       void* p = rp_json_of_string(Encoding.UTF8.GetBytes(param + '\0'));
       if (rp_is_error(p)) throw new Exception(GetErrorMessage(p));
-      void* db = rp_set_defaults(p);
+      void* exn = rp_set_defaults(p);
       // On failure the parsed input p is still owned here, so it is freed before the error handle
       // is consumed.
-      if (rp_is_error(db))
+      if (rp_is_error(exn))
       {
         rp_free(p);
-        throw new Exception(GetErrorMessage(db));
+        throw new Exception(GetErrorMessage(exn));
       }
       rp_free(p);
-      rp_free(db);
+      rp_free(exn);
     }
 
     /// <summary>
